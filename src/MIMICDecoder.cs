@@ -226,7 +226,7 @@ namespace MIMIC
 				// files it extracts land beside the copy.
 				string sArg = " x \"" + Path.GetFileName(sARFile) + "\"";
 
-				t.StartInfo.FileName = "ar.exe";
+				t.StartInfo.FileName = Path.Combine(sTempfolder,"AR.EXE");
 				t.StartInfo.CreateNoWindow = true;
 				t.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
 				t.StartInfo.Arguments = sArg;
