@@ -107,13 +107,14 @@ namespace MIMIC
 			// The offsets in the table are running totals of the sizes in the .log, so they are
 			// positions within this concatenated .bin. For example, sizes 100 and 250 give
 			// mimic.bin, listed second, an offset of 100.
-			StreamReader sr = new StreamReader(Path.Combine(sTempfolder,Path.GetFileNameWithoutExtension(sARFile)+".bin"));
+			using(StreamReader sr = new StreamReader(Path.Combine(sTempfolder,Path.GetFileNameWithoutExtension(sARFile)+".bin")))
+			{
+				/* Goto position where in mimic.bin that is the MIMIC-file only content. */
+				sr.BaseStream.Seek(iStartIndex,SeekOrigin.Begin);
 
-			/* Goto position where in mimic.bin that is the MIMIC-file only content. */
-			sr.BaseStream.Seek(iStartIndex,SeekOrigin.Begin);
-
-			/* Interpret result file to objects */
-			SetData(sr.BaseStream);
+				/* Interpret result file to objects */
+				SetData(sr.BaseStream);
+			}
 
 			try
 			{
@@ -151,7 +152,7 @@ namespace MIMIC
 				while((sLine = srObjects.ReadLine()) != null)
 				{
 					if(sLine.ToUpper().IndexOf("OBJTYPE") >= 0)
-						if((sLine.Length > 9) && !sLine.ToUpper().Substring(10, 3).Equals(sObjectTypeName.ToUpper().Substring(0, 3))) // OBJTYPE =
+						if((sLine.Length > 9) && !sLine.ToUpper().PadRight(13).Substring(10, 3).Equals(sObjectTypeName.ToUpper().Substring(0, 3))) // OBJTYPE =
 						{
 							srObjects.Close();
 							throw new Exception("incompatibleIEDTypes");
@@ -236,6 +237,7 @@ namespace MIMIC
 				t.Start();
 
 				t.WaitForExit();
+				t.Close();
 
 				/* Check result */
 				string sPrj = Path.Combine(sTempfolder,Path.GetFileNameWithoutExtension(Path.GetFileName(sARFile)) + ".prj");

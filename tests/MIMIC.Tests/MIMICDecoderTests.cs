@@ -76,6 +76,7 @@ namespace MIMIC.Tests
 			decoder.SetData(sARFile, "/usr/bin/ar", "REF543");
 
 			Assert.Equal(new int[]{ 1, 2, 3 }, decoder.GetObjects().Cast<MIMICObject>().Select(o => (int)o.m_byIDMIMIC));
+			Assert.Equal(0, OpenFiles(sDir));
 			Assert.False(Directory.Exists(Path.Combine(sDir, "archive", "Temp")));
 
 			Directory.CreateDirectory(Path.Combine(sDir, "archive", "Temp"));
@@ -87,6 +88,7 @@ namespace MIMIC.Tests
 		[InlineData("RET543", "/usr/bin/ar", null, "incompatibleIEDTypes")]
 		[InlineData("REF543", "/no/such/ar", null, "Couldn't unpack ar file")]
 		[InlineData("REF543", "/usr/bin/ar", "no entries here\r\n", "Ar file doesn't contain files")]
+		[InlineData("REF543", "/usr/bin/ar", "\\A\\relay.cfg,1\r\n\\A\\mimic.bin,9\r\n", "Wrong wallpaper size")]
 		public void SetDataArchive_Errors(string sObjType, string sAR_EXE, string sLog, string sMessage)
 		{
 			string sDir = Directory.CreateTempSubdirectory().FullName;
@@ -95,6 +97,13 @@ namespace MIMIC.Tests
 			Exception e = Assert.Throws<Exception>(() => new MIMICDecoder().SetData(sARFile, sAR_EXE, sObjType));
 
 			Assert.Equal(sMessage, e.Message);
+			Assert.Equal(0, OpenFiles(sDir));
+		}
+
+		/* Files under sDir that this process still holds open */
+		private static int OpenFiles(string sDir)
+		{
+			return new DirectoryInfo("/proc/self/fd").GetFileSystemInfos().Count(fd => (fd.LinkTarget ?? "").StartsWith(sDir));
 		}
 
 		[Fact]
