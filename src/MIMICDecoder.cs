@@ -41,7 +41,7 @@ namespace MIMIC
 		private const int WALLPAPER_WIDTH = 128;
 		private const int WALLPAPER_HEIGHT = 160;
 
-		private bool m_sTempFolderExisted = false;
+		private bool m_bTempFolderExisted = false;
 
 		private int m_iUpperLeftX = 0;
 		private int m_iUpperLeftY = 0;
@@ -120,7 +120,7 @@ namespace MIMIC
 			{
 				// The temp folder is removed only if this decoder created it, so a folder that
 				// already existed is left in place. Failures while deleting are ignored.
-				if(!m_sTempFolderExisted)
+				if(!m_bTempFolderExisted)
 					Directory.Delete(sTempfolder,true);
 			}
 			catch
@@ -205,13 +205,13 @@ namespace MIMIC
 
 			/* Create/Check Temp folder */
 			sTempfolder = Path.Combine(Path.GetDirectoryName(sARFile),"Temp");
-			// m_sTempFolderExisted is recorded here and later decides whether SetData or this
+			// m_bTempFolderExisted is recorded here and later decides whether SetData or this
 			// method may delete the folder.
 			if(Directory.Exists(sTempfolder))
-				m_sTempFolderExisted = true;
+				m_bTempFolderExisted = true;
 			else
-				m_sTempFolderExisted = false;
-			if(!m_sTempFolderExisted)
+				m_bTempFolderExisted = false;
+			if(!m_bTempFolderExisted)
 				Directory.CreateDirectory(sTempfolder);
 
 			/* Copy files to Temp folder */
@@ -249,7 +249,7 @@ namespace MIMIC
 					/* Ar.exe failed */
 					try
 					{
-						if(!m_sTempFolderExisted)
+						if(!m_bTempFolderExisted)
 							Directory.Delete(sTempfolder,true);
 					}
 					catch
@@ -262,7 +262,7 @@ namespace MIMIC
 				/* Ar.exe failed */
 				try
 				{
-					if(!m_sTempFolderExisted)
+					if(!m_bTempFolderExisted)
 						Directory.Delete(sTempfolder,true);
 				}
 				catch
