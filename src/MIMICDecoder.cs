@@ -129,7 +129,7 @@ namespace MIMIC
 
 		private void ReadARFileReferences(string sARFile, string sObjectTypeName, ref ArrayList arFilesTable)
 		{
-			string[] sTemp;
+			string[] sBinFiles;
 
 			string sFilename = sARFile;
 
@@ -137,10 +137,10 @@ namespace MIMIC
 			// used in its place. With none there, the message "renamedAR" is thrown.
 			if(!File.Exists(sFilename) && Path.GetExtension(sFilename) != ".txt")
 			{
-				sTemp = Directory.GetFiles(Directory.GetParent(sFilename).FullName, "*.bin");
+				sBinFiles = Directory.GetFiles(Directory.GetParent(sFilename).FullName, "*.bin");
 
-				if(sTemp.Length > 0)
-					sFilename = sTemp[0];
+				if(sBinFiles.Length > 0)
+					sFilename = sBinFiles[0];
 				else
 					throw new Exception("renamedAR");
 			}
@@ -222,22 +222,22 @@ namespace MIMIC
 				File.Copy(sAR_EXE,Path.Combine(sTempfolder,"AR.EXE"),true);
 
 				/* Run ar.exe */
-				Process t = new Process();
+				Process arProcess = new Process();
 				// The archiver runs inside the temp folder on the copied archive name, so the
 				// files it extracts land beside the copy.
 				string sArg = " x \"" + Path.GetFileName(sARFile) + "\"";
 
-				t.StartInfo.FileName = Path.Combine(sTempfolder,"AR.EXE");
-				t.StartInfo.CreateNoWindow = true;
-				t.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-				t.StartInfo.Arguments = sArg;
-				t.StartInfo.WorkingDirectory = sTempfolder;
+				arProcess.StartInfo.FileName = Path.Combine(sTempfolder,"AR.EXE");
+				arProcess.StartInfo.CreateNoWindow = true;
+				arProcess.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+				arProcess.StartInfo.Arguments = sArg;
+				arProcess.StartInfo.WorkingDirectory = sTempfolder;
 
 
-				t.Start();
+				arProcess.Start();
 
-				t.WaitForExit();
-				t.Close();
+				arProcess.WaitForExit();
+				arProcess.Close();
 
 				/* Check result */
 				string sPrj = Path.Combine(sTempfolder,Path.GetFileNameWithoutExtension(Path.GetFileName(sARFile)) + ".prj");
@@ -285,9 +285,9 @@ namespace MIMIC
 			// The record blocks must come in the order objects, dynamic data, alarms, icons. Each
 			// loop stops at the first tag that is not its own, and the tag that stopped it is
 			// passed to the next loop. A record out of order therefore ends decoding early.
-			ushort iTmp = Reader.ReadUInt16();
+			ushort iRecordID = Reader.ReadUInt16();
 
-			while (iTmp == MIMIC_OBJECT_ID)
+			while (iRecordID == MIMIC_OBJECT_ID)
 			{
 				MIMICObject Object = new MIMICObject();
 
@@ -326,10 +326,10 @@ namespace MIMIC
 						m_aMIMICUnknownObjects.Add(Object);
 						break;
 				}
-				iTmp = Reader.ReadUInt16();
+				iRecordID = Reader.ReadUInt16();
 			}
 
-			while(iTmp == MIMIC_DYNDATAOBJ_ID)
+			while(iRecordID == MIMIC_DYNDATAOBJ_ID)
 			{
 				MIMICDynDataObject Object = new MIMICDynDataObject();
 
@@ -337,10 +337,10 @@ namespace MIMIC
 
 				m_aMIMICDynDataObjects.Add(Object);
 
-				iTmp = Reader.ReadUInt16();
+				iRecordID = Reader.ReadUInt16();
 			}
 
-			while(iTmp == MIMIC_ALARM_ID)
+			while(iRecordID == MIMIC_ALARM_ID)
 			{
 				MIMICAlarm Alarm = new MIMICAlarm();
 
@@ -348,10 +348,10 @@ namespace MIMIC
 
 				m_aMIMICAlarms.Add(Alarm);
 
-				iTmp = Reader.ReadUInt16();
+				iRecordID = Reader.ReadUInt16();
 			}
 
-			while(iTmp == MIMIC_ICON_ID)
+			while(iRecordID == MIMIC_ICON_ID)
 			{
 				MIMICIcon Icon = new MIMICIcon();
 
@@ -359,12 +359,12 @@ namespace MIMIC
 
 				m_aMIMICIcons.Add(Icon);
 
-				iTmp = Reader.ReadUInt16();
+				iRecordID = Reader.ReadUInt16();
 			}
 
 			// The first non-icon tag becomes the low 16 bits of the reserved word and the next
 			// UInt16 the high 16 bits, so the trailer always takes 4 bytes after the last record.
-			m_ui32Reserved = iTmp;
+			m_ui32Reserved = iRecordID;
 			m_ui32Reserved |= (uint)Reader.ReadUInt16() << 16;
 
 
