@@ -83,8 +83,7 @@ namespace MIMIC
 			sTempfolder = UnpackARFile(sARFile, sAR_EXE);
 			if(sTempfolder == "")
 			{
-				Exception e = new Exception("Couldn't unpack ar file");
-				throw e;
+				throw new Exception("Couldn't unpack ar file");
 			}
 
 			ReadARFileReferences(Path.Combine(sTempfolder,Path.GetFileName(sARFile)), sObjectTypeName, ref arFilesTable);
@@ -387,8 +386,7 @@ namespace MIMIC
 		{
 			System.Text.ASCIIEncoding encoding = new System.Text.ASCIIEncoding();
 
-			byte[] array = Reader.ReadBytes(m_Header.GetVersionTextSize());
-			m_Header.m_sVersion = encoding.GetString(array);
+			m_Header.m_sVersion = encoding.GetString(Reader.ReadBytes(m_Header.GetVersionTextSize()));
 
 			m_Header.m_byConfVers = Reader.ReadByte();
 			m_Header.m_byObjAmount = Reader.ReadByte();
@@ -403,8 +401,7 @@ namespace MIMIC
 			// constant, so the unpacking loops never index past the array.
 			if(Reader.ReadUInt16() !=  m_Header.GetWallpaperSize())
 			{
-				Exception e = new Exception("Wrong wallpaper size");
-				throw e;
+				throw new Exception("Wrong wallpaper size");
 			}
 
 			m_Header.m_ui16Rows = Reader.ReadUInt16();
@@ -426,12 +423,11 @@ namespace MIMIC
 					for(int k = 0; k < 8; k++)
 					{
 						byte slice = m_Header.m_aWallpaper[j+(i*20)];
-						byte one = 0x01;
 
 						// Shifting by 7 - k brings bit k (counted from the MSB) to bit 0; masking
 						// keeps one pixel, so every entry of the bitmap is 0 or 1.
 						slice >>= 7 - k;
-						slice &= one;
+						slice &= 0x01;
 
 						aWallpaper[j*8+k,i] = slice;
 					}
@@ -487,11 +483,9 @@ namespace MIMIC
 
 			System.Text.ASCIIEncoding encoding = new System.Text.ASCIIEncoding();
 
-			byte[] array = Reader.ReadBytes(Alarm.GetAlarmTextSize());
-			Alarm.m_sLedTextGreen = encoding.GetString(array);
+			Alarm.m_sLedTextGreen = encoding.GetString(Reader.ReadBytes(Alarm.GetAlarmTextSize()));
 
-			byte[] array2 = Reader.ReadBytes(Alarm.GetAlarmTextSize());
-			Alarm.m_sLedTextRed = encoding.GetString(array2);
+			Alarm.m_sLedTextRed = encoding.GetString(Reader.ReadBytes(Alarm.GetAlarmTextSize()));
 
 			Alarm.m_byOffColor = Reader.ReadByte();
 			Alarm.m_byOnColor = Reader.ReadByte();
@@ -531,8 +525,7 @@ namespace MIMIC
 				if ((byte)(idList[i]) == (byte)(idList[i+1]))
 				{
 					/* Objects don't have unique IDs */
-					Exception e = new Exception("Objects don't have unique IDs");
-					throw e;
+					throw new Exception("Objects don't have unique IDs");
 				}
 			}
 
@@ -548,8 +541,7 @@ namespace MIMIC
 				if ((byte)(idList[i]) == (byte)(idList[i+1]))
 				{
 					/* Dynamic data objects don't have unique IDs */
-					Exception e = new Exception("Dyndataobjects don't have unique IDs");
-					throw e;
+					throw new Exception("Dyndataobjects don't have unique IDs");
 				}
 			}
 		}
@@ -625,16 +617,14 @@ namespace MIMIC
 				/* Check that all icons was found */
 				if(!bOpenFound || !bCloseFound || !bUndefFound1 || !bUndefFound2)
 				{
-					Exception e = new Exception("Needed icon not found");
-					throw e;
+					throw new Exception("Needed icon not found");
 				}
 
 				// Open and close icons must always match in size. The undefined icons must also
 				// match, except for on/off types, which reuse the open and close icons.
 				if(byOpenHeight != byCloseHeight || byOpenWidth != byCloseWidth)
 				{
-					Exception e = new Exception("Open and close icons not the same size");
-					throw e;
+					throw new Exception("Open and close icons not the same size");
 				}
 
 				if(Object.m_byObjectType >= ON_OFF_TYPE_MIN && Object.m_byObjectType <= ON_OFF_TYPE_MAX)
@@ -647,8 +637,7 @@ namespace MIMIC
 					|| byOpenWidth != byUndefWidth1
 					|| byOpenWidth != byUndefWidth2)
 				{
-					Exception e = new Exception("Icons not the same size");
-					throw e;
+					throw new Exception("Icons not the same size");
 				}
 			}
 		}
@@ -815,18 +804,12 @@ namespace MIMIC
 
 			// A ground always creates a fresh node carrying its position, even when the name is
 			// already present, so repeated names produce duplicate entries.
-			bool bExists = false;
-
-			if(!bExists)
-			{
-				/* Create new node first */
-				Node newNode = new Node();
-				newNode.m_sNodeName = sNodeName;
-				newNode.m_iX = iPlaceX;
-				newNode.m_iY = iPlaceY;
-				m_aNodes.Add(newNode);
-				m_aGroundSymbols.Add(ground);
-			}
+			Node newNode = new Node();
+			newNode.m_sNodeName = sNodeName;
+			newNode.m_iX = iPlaceX;
+			newNode.m_iY = iPlaceY;
+			m_aNodes.Add(newNode);
+			m_aGroundSymbols.Add(ground);
 		}
 	}
 
