@@ -10,8 +10,8 @@ namespace MIMIC
 		/* MIMIC-file specific */
 		private byte[,] m_aWallpaper = null;
 
-		private MIMICHeader m_Header = null;			/* Array of MIMIC objects */
-		private ArrayList m_aMIMICObjects = null;
+		private MIMICHeader m_Header = null;
+		private ArrayList m_aMIMICObjects = null;				/* Array of MIMIC objects */
 		private ArrayList m_aMIMICUnknownObjects = null;
 		private ArrayList m_aMIMICDynDataObjects = null;		/* Array of MIMIC dynamic data lables */
 		private ArrayList m_aMIMICAlarms = null;				/* Array of MIMIC alarms */
